@@ -91,7 +91,7 @@ internal static class Barrels
 
     private static byte Clamp(int id)
     {
-        return id < 0 || id >= ShellRegistry.All.Count ? 0 : (byte)id;
+        return id < 0 || id >= ShellRegistry.All.Count ? (byte)0 : (byte)id;
     }
 
     [HarmonyPatch(typeof(NutcrackerEnemyAI), "ReloadGunClientRpc")]
