@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using GameNetcodeStuff;
 using LethalLib.Modules;
 using UnityEngine;
 using Object = UnityEngine.Object;

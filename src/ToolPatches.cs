@@ -33,7 +33,6 @@ internal static class ToolPatches
         if (!Chainloader.PluginInfos.ContainsKey(AdvancedCompanyGuid)) return;
         harmony.Patch(AccessTools.Method(typeof(HUDManager), nameof(HUDManager.ChangeControlTipMultiple)),
             prefix: new HarmonyMethod(typeof(ToolPatches), nameof(AdvancedCompanyTips)));
-        Plugin.Log.LogInfo("AdvancedCompany found: shotgun tips go in through its control tips.");
     }
 
     private static void AdvancedCompanyTips(ref string[] allLines, Item itemProperties)

@@ -316,8 +316,8 @@ namespace GameNetcodeStuff
 /// <summary>The game's two scenes, built as plain C#, and the objects the example and the tests put in them.</summary>
 public static class GameScenes
 {
-    /// <summary>Layers: players 3, room 8, doors 9, enemies 19.</summary>
-    public const int PlayersLayer = 3, RoomLayer = 8, DoorsLayer = 9, EnemiesLayer = 19;
+    /// <summary>Layers: players 3, room 8, enemies 19 (doors would be 9).</summary>
+    public const int PlayersLayer = 3, RoomLayer = 8, EnemiesLayer = 19;
 
     private static NetworkManager network;
 
