@@ -14,6 +14,7 @@ public class PluginTests
     private static TerminalKeyword Word(string word) => Terminal.terminalNodes.allKeywords.First(k => k.word == word);
     private static TerminalNode BuyNode(string noun) => Word("buy").compatibleNouns.First(n => n.noun.word == noun).result;
 
+    /// <summary>The world is loaded before a test reads LethalLib's lists.</summary>
     public PluginTests() => Game.Frames(0f);
 
     [Fact]
