@@ -27,7 +27,7 @@ internal static class PelletPatches
     private const int EnemyLayerMask = 1 << 19;
 
     /// <summary>The layer (9) added so doors stop pellets and the ricochet cue.</summary>
-    private const int DoorLayerMask = 512;
+    private const int DoorLayerMask = 1 << 9;
 
     private static readonly MethodInfo shootGun = AccessTools.Method(typeof(ShotgunItem), "ShootGun");
 
@@ -195,7 +195,7 @@ internal static class PelletPatches
             {
                 // The collider recorded by the last pellet that reached this enemy.
                 IHittable hit = registry.enemyHit[kvp.Key];
-                hit.Hit(Damage(kvp.Value), fwd, gun.playerHeldBy, true, 7348);
+                hit.Hit(Damage(kvp.Value), fwd, gun.playerHeldBy, true, EnemyFixes.HitId);
                 for (int s = 0; s < kvp.Value.Length; s++)
                 {
                     if (kvp.Value[s] <= 0) continue;
@@ -205,7 +205,7 @@ internal static class PelletPatches
 
             // Scene props are only tallied for player-fired shots (see Cast).
             foreach (KeyValuePair<IHittable, int[]> kvp in registry.others)
-                kvp.Key.Hit(Damage(kvp.Value), fwd, gun.playerHeldBy, true, 7348);
+                kvp.Key.Hit(Damage(kvp.Value), fwd, gun.playerHeldBy, true, EnemyFixes.HitId);
         }
 
         // Stock ricochet cue at the shot end, down the shot line.
@@ -360,7 +360,7 @@ internal static class PelletPatches
     {
         if (!d.TryGetValue(key, out int[] all))
             d[key] = all = new int[8];
-        all[(int)shell.Id]++;
+        all[shell.Id]++;
     }
 
     private static IEnumerator Ears(float severity)
