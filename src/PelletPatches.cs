@@ -58,12 +58,12 @@ internal static class PelletPatches
         Vector3 shotPos = cam.position - cam.up * 0.45f;
 
         ShotMode mode = ShotModes.ModeFor(__instance);
-        int n = Barrels.Get(__instance, 0);
+        int first = Barrels.Get(__instance, 0);
         // The second shell is only sent in Double mode; otherwise its slot is 0.
-        int m = mode == ShotMode.Double ? Barrels.Get(__instance, 1) : 0;
+        int second = mode == ShotMode.Double ? Barrels.Get(__instance, 1) : 0;
         // Mode, first shell and second shell ride the forward vector's length; Shoot unpacks them.
-        int invoke = (int)mode + 4 * n + 32 * m;
-        object[] args = [shotPos, cam.forward * invoke];
+        int wire = (int)mode + 4 * first + 32 * second;
+        object[] args = [shotPos, cam.forward * wire];
 
         // The local shot first, so it does not wait on the round trip, then the server RPC.
         shootGun.Invoke(__instance, args);
@@ -153,7 +153,7 @@ internal static class PelletPatches
         // fwd * wire rebuilds the sent vector, so every client hashes the same inputs. Both bursts
         // of a Double shot draw from this one generator in turn, so their order must stay fixed.
         System.Random rng = new System.Random(Seed(pos, fwd * wire));
-        Hits registry = new Hits();
+        Hits hits = new Hits();
         Vector3 muzzle = gun.shotgunRayPoint.position;
 
         // Choke: a single pellet out to the choke distance; if it hits nothing, the burst starts there.
@@ -161,24 +161,24 @@ internal static class PelletPatches
         {
             // The configured choke distance is kept between 0.5 and 25 m.
             float dChoke = Mathf.Clamp(Plugin.Cfg.ChokeDistance.Value, 0.5f, 25f);
-            bool hitC = Cast(gun, local, pos, fwd, dChoke, shell, registry, out Vector3 pt);
+            bool hitC = Cast(gun, local, pos, fwd, dChoke, shell, hits, out Vector3 pt);
             PelletFx.Pellet(gun, muzzle, pt, hitC, shell);
             // A miss starts the burst at the choke point and draws its streaks from there. A hit
             // spends the shot on that single pellet.
-            if (!hitC) Burst(gun, local, pt, fwd, pt, shell, rng, registry);
+            if (!hitC) Burst(gun, local, pt, fwd, pt, shell, rng, hits);
         }
         else
         {
-            Burst(gun, local, pos, fwd, muzzle, shell, rng, registry);
-            if (mode == ShotMode.Double) Burst(gun, local, pos, fwd, muzzle, second, rng, registry);
+            Burst(gun, local, pos, fwd, muzzle, shell, rng, hits);
+            if (mode == ShotMode.Double) Burst(gun, local, pos, fwd, muzzle, second, rng, hits);
         }
         // Each client damages only its own player, with the total of every pellet that reached it.
-        if (registry.players.TryGetValue(localPlayer, out int playerDmg) && !localPlayer.isPlayerDead &&
+        if (hits.players.TryGetValue(localPlayer, out int playerDmg) && !localPlayer.isPlayerDead &&
             playerDmg > 0)
             localPlayer.DamagePlayer(playerDmg, true, true, CauseOfDeath.Gunshots, 0, false, fwd * Range);
 
         // The OnEnemyHitSeen hooks are a local effect, so they run for every shell that hit on every client.
-        foreach (KeyValuePair<EnemyAI, int[]> kvp in registry.enemies)
+        foreach (KeyValuePair<EnemyAI, int[]> kvp in hits.enemies)
         {
             // The array index is the shell id, as filled in by Count.
             for (int s = 0; s < kvp.Value.Length; s++)
@@ -191,10 +191,10 @@ internal static class PelletPatches
         // Only the owner deals damage.
         if (gun.IsOwner)
         {
-            foreach (KeyValuePair<EnemyAI, int[]> kvp in registry.enemies)
+            foreach (KeyValuePair<EnemyAI, int[]> kvp in hits.enemies)
             {
                 // The collider recorded by the last pellet that reached this enemy.
-                IHittable hit = registry.enemyHit[kvp.Key];
+                IHittable hit = hits.enemyHit[kvp.Key];
                 hit.Hit(Damage(kvp.Value), fwd, gun.playerHeldBy, true, EnemyFixes.HitId);
                 for (int s = 0; s < kvp.Value.Length; s++)
                 {
@@ -204,7 +204,7 @@ internal static class PelletPatches
             }
 
             // Scene props are only tallied for player-fired shots (see Cast).
-            foreach (KeyValuePair<IHittable, int[]> kvp in registry.others)
+            foreach (KeyValuePair<IHittable, int[]> kvp in hits.others)
                 kvp.Key.Hit(Damage(kvp.Value), fwd, gun.playerHeldBy, true, EnemyFixes.HitId);
         }
 
