@@ -14,8 +14,8 @@ internal static class Barrels
 {
     private class State
     {
-        // Barrel b0 = LEFT, b1 = RIGHT.
-        public byte[] b = new byte[2];
+        // Shell type per barrel: [0] the left, [1] the right.
+        public byte[] types = new byte[2];
     }
 
     private static readonly ConditionalWeakTable<ShotgunItem, State> table = new();
@@ -26,7 +26,7 @@ internal static class Barrels
 
     private static byte[] Of(ShotgunItem g)
     {
-        return table.GetOrCreateValue(g).b;
+        return table.GetOrCreateValue(g).types;
     }
 
     internal static byte Get(ShotgunItem g, int barrel)
