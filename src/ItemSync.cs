@@ -1,7 +1,6 @@
 using System.Linq;
 using LethalLib.Modules;
 using UnityEngine;
-using ShopItem = LethalLib.Modules.Items.ShopItem;
 
 namespace ShotgunPlus;
 
